@@ -1,0 +1,29 @@
+using System;
+using Microsoft.FSharp.Core;
+
+namespace Utilities
+{
+    public static class Equation
+    {
+        public static a Solve<a, b>(FSharpFunc<a, a> func, FSharpFunc<a, b> eval, a guess,
+                FSharpFunc<b, bool> limit, int maxIter, int requiredIter)
+        {
+            while(true)
+            { 
+                a x = func.Invoke(guess);
+                bool test = limit.Invoke(eval.Invoke(x));
+                // Needs requiredIter at zero; a negative maxIter never reaches zero, so only the
+                // test stops it.
+                if ((requiredIter <= 0) && (maxIter == 0 || test))
+                {
+                    // Prints remaining budget: maxIter 10, exiting on step four, prints 7.
+                    Console.Out.WriteLine($"Converged on iteration {maxIter}");
+                    return x;
+                }
+                guess = x;
+                maxIter = maxIter - 1;
+                requiredIter = requiredIter - 1;
+            }
+        }
+    }
+}
