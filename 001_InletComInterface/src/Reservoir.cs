@@ -117,37 +117,37 @@ namespace InletComInterface
             switch (type)
             {
                 case 10:
-                    return ReservoirModel.FeatureType.Breach;
+                    return ReservoirModel.FeatureType.QLeftIn;
                 case 11:
-                    return ReservoirModel.FeatureType.Dreding;
+                    return ReservoirModel.FeatureType.QRightIn;
                 case 12:
-                    return ReservoirModel.FeatureType.Flood;
+                    return ReservoirModel.FeatureType.QLeftOut;
                 case 13:
-                    return ReservoirModel.FeatureType.Irrigation;
+                    return ReservoirModel.FeatureType.QRightOut;
                 case 14:
-                    return ReservoirModel.FeatureType.Levee;
+                    return ReservoirModel.FeatureType.AttachmentBar;
                 case 15:
-                    return ReservoirModel.FeatureType.Nourishment;
+                    return ReservoirModel.FeatureType.Bay;
                 case 16:
-                    return ReservoirModel.FeatureType.Pump;                
+                    return ReservoirModel.FeatureType.BypassBar;                
                 case 17:
-                    return ReservoirModel.FeatureType.StandardWithEquilVolume;
+                    return ReservoirModel.FeatureType.Channel;
                 case 18:
-                    return ReservoirModel.FeatureType.Undeveloped;
+                    return ReservoirModel.FeatureType.DepositionBasin;
                 case 19:
-                    return ReservoirModel.FeatureType.Weir;
+                    return ReservoirModel.FeatureType.EbbShoal;
                 case 20:
-                    return ReservoirModel.FeatureType.Lake;
+                    return ReservoirModel.FeatureType.FloodShoal;
                 case 21:
-                    return ReservoirModel.FeatureType.Basin;
+                    return ReservoirModel.FeatureType.Impoundment;
                 case 22:
-                    return ReservoirModel.FeatureType.Cloud;
+                    return ReservoirModel.FeatureType.Offshore;
                 case 23:
-                    return ReservoirModel.FeatureType.Ground;
+                    return ReservoirModel.FeatureType.Shore;
                 case 24:
-                    return ReservoirModel.FeatureType.Ocean;
+                    return ReservoirModel.FeatureType.Trap;
                 case 27:
-                    return ReservoirModel.FeatureType.StandardWithDecay;
+                    return ReservoirModel.FeatureType.User;
 
                 default:
                     throw new ApplicationException("Invalid feature type");

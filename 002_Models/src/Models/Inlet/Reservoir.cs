@@ -741,6 +741,31 @@ namespace Models.Inlet
             return FSharpOption<TValue>.None;
         }
 
+        /// <summary>
+        /// The volume of the first entry active on the date, or zero when none covers it.
+        /// </summary>
+        public static double VolumeForDate(double date, FSharpList<VolumeDateRange> ranges)
+        {
+            foreach (var range in ranges)
+            {
+                if (IsActive(range.Active, date))
+                {
+                    return range.Volume;
+                }
+            }
+            return 0d;
+        }
+
+        /// <summary>
+        /// The newest outflow of the feature, found as LastFeatureResult finds it. A feature with
+        /// no result yet contributes no flow.
+        /// </summary>
+        internal static double LastFeatureFlow(StepList featResults, int featureId)
+        {
+            var last = LastFeatureResult(featureId, featResults);
+            return last != null ? last.Value.QOut : 0d;
+        }
+
         internal static double FeatureInflow(FSharpList<Pathway> pathways, double date, Transport rate, Feature feature, StepList featResults)
         {
             switch (feature.FeatureType)
