@@ -24,10 +24,11 @@ namespace Tests
 
         private static Feature[] Network(int inputCode)
         {
-            // decay, nourishment and dreding stay null, as a COM client may leave them.
+            // decay, nourishment and dreding stay null, as a COM client may leave them; so does the
+            // input's eqilVolumes.
             return new[]
             {
-                new Feature { id = 1, FeatureType = inputCode, eqilVolumes = None },
+                new Feature { id = 1, FeatureType = inputCode },
                 new Feature { id = 2, FeatureType = 17, InitialVolume = 50d, eqilVolumes = new[] { new VolumeDateRange { volume = 100d, startDate = 0d, endDate = 10d } } },
                 new Feature { id = 3, FeatureType = 12, eqilVolumes = None },
                 new Feature { id = 4, FeatureType = 11, eqilVolumes = None }
@@ -62,6 +63,8 @@ namespace Tests
             Assert.Equal(new[] { 0d, 5d }, rightInput.QIn);
             Assert.True(sink.QIn[0] > 0d && sink.QIn[1] > 0d);
             Assert.Equal(sink.QIn, sink.Delta);
+            // Volume is the level after the group's last step, not a sum of the steps' levels.
+            Assert.Equal(new[] { sink.QIn[0], sink.QIn[0] + sink.QIn[1] }, sink.Volume);
         }
 
         [Fact]

@@ -89,6 +89,9 @@ namespace Tests
             Assert.Equal(6, Utilities.Equation.Solve(step, same, 0, FSharpFunc<int, bool>.FromConverter(x => x >= 6), 10, 0));
             // The test never holds, so the budget of five more passes ends it.
             Assert.Equal(6, Utilities.Equation.Solve(step, same, 0, FSharpFunc<int, bool>.FromConverter(x => false), 5, 0));
+            // The budget runs out before the four required passes; the fifth pass ends it, long
+            // before the test would hold.
+            Assert.Equal(5, Utilities.Equation.Solve(step, same, 0, FSharpFunc<int, bool>.FromConverter(x => x >= 1000), 2, 4));
         }
     }
 }

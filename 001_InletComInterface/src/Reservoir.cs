@@ -177,14 +177,14 @@ namespace InletComInterface
             var rightCount = transports.Skip(leftCount).TakeWhile(t => t.Direction == ReservoirModel.Direction.Right).Count();
 
             // Deferred query, so every SeqModule.Find below re-enumerates it and builds fresh
-            // Feature objects. eqilVolumes is not null-checked, unlike decay, nourishment and
-            // dreding, which become empty lists when null.
+            // Feature objects. eqilVolumes, decay, nourishment and dreding become empty lists
+            // when null.
             var currentFeatures = features.Select(ft =>
                             new ReservoirModel.Feature(
                                                         ft.id, 
                                                         ft.InitialVolume, 
                                                         DetermineFeatureType(ft.FeatureType),
-                                                        Microsoft.FSharp.Collections.ListModule.OfSeq(ft.eqilVolumes.Select(eq => new ReservoirModel.VolumeDateRange(CreateDateSpan(eq.startDate, eq.endDate), eq.volume))),
+                                                        ft.eqilVolumes == null ? Microsoft.FSharp.Collections.ListModule.Empty<ReservoirModel.VolumeDateRange>() : Microsoft.FSharp.Collections.ListModule.OfSeq(ft.eqilVolumes.Select(eq => new ReservoirModel.VolumeDateRange(CreateDateSpan(eq.startDate, eq.endDate), eq.volume))),
                                                         ft.decay == null ? Microsoft.FSharp.Collections.ListModule.Empty<ReservoirModel.VolumeDateRange>() : Microsoft.FSharp.Collections.ListModule.OfSeq(ft.decay.Select(d => new ReservoirModel.VolumeDateRange(CreateDateSpan(d.startDate, d.endDate), d.volume))),
                                                         ft.nourishment == null ? Microsoft.FSharp.Collections.ListModule.Empty<ReservoirModel.VolumeDateRange>() : Microsoft.FSharp.Collections.ListModule.OfSeq(ft.nourishment.Select(d => new ReservoirModel.VolumeDateRange(CreateDateSpan(d.startDate, d.endDate), d.volume))),
                                                         ft.dreding == null ? Microsoft.FSharp.Collections.ListModule.Empty<ReservoirModel.VolumeDateRange>() : Microsoft.FSharp.Collections.ListModule.OfSeq(ft.dreding.Select(d => new ReservoirModel.VolumeDateRange(CreateDateSpan(d.startDate, d.endDate), d.volume)))
@@ -209,9 +209,8 @@ namespace InletComInterface
             var Result = ReservoirModel.Compute(request);
 
             // Flattens the model's per-feature step results, then groups by feature, whole day
-            // (Math.Floor of the date) and direction. All steps of one day and direction are
-            // summed, Volume included, so Volume is a daily sum of step volumes and not an
-            // end-of-day level.
+            // (Math.Floor of the date) and direction. The flows of all steps of one day and
+            // direction are summed; Volume is the level after the group's last step.
             var ret = Result.SelectMany(r => r.Item2.Select(d => new { id = r.Item1, Date = d.Item1, Delta = d.Item3.Delta, Direction = d.Item2 == ReservoirModel.Direction.Left ? Direction.Left : Direction.Right, QIn = d.Item3.QIn, Qout = d.Item3.QOut, Volume = d.Item3.CurrentVolume }))
                     .GroupBy(r => new
                         {
@@ -227,7 +226,7 @@ namespace InletComInterface
                         Delta = group.Sum(d => d.Delta),
                         Qin = group.Sum(d => d.QIn),
                         Qout = group.Sum(d => d.Qout),
-                        Volume = group.Sum(d => d.Volume)
+                        Volume = group.OrderBy(d => d.Date).Last().Volume
                     }).GroupBy(r => r.id)
                     .Select(gr =>
                         new FeatureResult

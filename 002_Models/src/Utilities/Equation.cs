@@ -12,9 +12,9 @@ namespace Utilities
             { 
                 a x = func.Invoke(guess);
                 bool test = limit.Invoke(eval.Invoke(x));
-                // Needs requiredIter at zero; a negative maxIter never reaches zero, so only the
-                // test stops it.
-                if ((requiredIter <= 0) && (maxIter == 0 || test))
+                // Needs requiredIter at zero; then the test or a spent budget, even one spent
+                // before the required passes, stops it.
+                if ((requiredIter <= 0) && (maxIter <= 0 || test))
                 {
                     // Prints remaining budget: maxIter 10, exiting on step four, prints 7.
                     Console.Out.WriteLine($"Converged on iteration {maxIter}");
