@@ -206,12 +206,12 @@ namespace InletComInterface
                 Microsoft.FSharp.Collections.ListModule.OfSeq(currentPaths),
                 Microsoft.FSharp.Collections.ListModule.OfSeq(transports));
 
-            var Result = ReservoirModel.Compute(request);
+            var result = ReservoirModel.Compute(request);
 
             // Flattens the model's per-feature step results, then groups by feature, whole day
             // (Math.Floor of the date) and direction. The flows of all steps of one day and
             // direction are summed; Volume is the level after the group's last step.
-            var ret = Result.SelectMany(r => r.Item2.Select(d => new { id = r.Item1, Date = d.Item1, Delta = d.Item3.Delta, Direction = d.Item2 == ReservoirModel.Direction.Left ? Direction.Left : Direction.Right, QIn = d.Item3.QIn, Qout = d.Item3.QOut, Volume = d.Item3.CurrentVolume }))
+            var ret = result.SelectMany(r => r.Item2.Select(d => new { id = r.Item1, Date = d.Item1, Delta = d.Item3.Delta, Direction = d.Item2 == ReservoirModel.Direction.Left ? Direction.Left : Direction.Right, QIn = d.Item3.QIn, QOut = d.Item3.QOut, Volume = d.Item3.CurrentVolume }))
                     .GroupBy(r => new
                         {
                             r.id,
@@ -224,8 +224,8 @@ namespace InletComInterface
                         Date = group.Key.Date + (group.Key.Direction == Direction.Left ? 0.0 : (leftCount / ((float)leftCount + rightCount))),                        
                         Direction = group.Key.Direction,
                         Delta = group.Sum(d => d.Delta),
-                        Qin = group.Sum(d => d.QIn),
-                        Qout = group.Sum(d => d.Qout),
+                        QIn = group.Sum(d => d.QIn),
+                        QOut = group.Sum(d => d.QOut),
                         Volume = group.OrderBy(d => d.Date).Last().Volume
                     }).GroupBy(r => r.id)
                     .Select(gr =>
@@ -235,8 +235,8 @@ namespace InletComInterface
                             Date = gr.Select(v => v.Date).ToArray(),
                             Direction = gr.Select(v => v.Direction).ToArray(),
                             Delta = gr.Select(d => d.Delta).ToArray(),
-                            QIn = gr.Select(d => d.Qin).ToArray(),
-                            QOut = gr.Select(d => d.Qout).ToArray(),
+                            QIn = gr.Select(d => d.QIn).ToArray(),
+                            QOut = gr.Select(d => d.QOut).ToArray(),
                             Volume = gr.Select(d => d.Volume).ToArray()
                         }).ToArray();
 

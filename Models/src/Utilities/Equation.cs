@@ -5,12 +5,12 @@ namespace Utilities
 {
     public static class Equation
     {
-        public static a Solve<a, b>(FSharpFunc<a, a> func, FSharpFunc<a, b> eval, a guess,
-                FSharpFunc<b, bool> limit, int maxIter, int requiredIter)
+        public static TState Solve<TState, TMeasure>(FSharpFunc<TState, TState> func, FSharpFunc<TState, TMeasure> eval, TState guess,
+                FSharpFunc<TMeasure, bool> limit, int maxIter, int requiredIter)
         {
             while(true)
             { 
-                a x = func.Invoke(guess);
+                TState x = func.Invoke(guess);
                 bool test = limit.Invoke(eval.Invoke(x));
                 // Needs requiredIter at zero; then the test or a spent budget, even one spent
                 // before the required passes, stops it.

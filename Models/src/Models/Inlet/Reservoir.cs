@@ -898,16 +898,16 @@ namespace Models.Inlet
         }
 
         public static DirectionStep ComputeTimeStep<TLastDir, TStep, TLastTime, TCurrent>(FSharpList<Feature> features, FSharpList<Pathway> pathways,
-            double dt, double date, Transport rate, TLastDir lastStepByDir_0, FSharpList<TStep> lastStepByDir_1,
-            TLastTime lastStepByTime_0, StepList lastStepByTime_1, TCurrent curIter_0, StepList curIter_1)
+            double dt, double date, Transport rate, TLastDir lastStepByDirDirection, FSharpList<TStep> lastStepByDir,
+            TLastTime lastStepByTimeDirection, StepList lastStepByTime, TCurrent curIterDirection, StepList curIter)
         {
-            var results = curIter_1;
+            var results = curIter;
             // Features are solved in list order, so an upstream feature should come before its
             // destinations for its new flow to be used within the same pass.
             foreach (var feat in features)
             {
                 double inflow = FeatureInflow(pathways, date, rate, feat, results);
-                var itemAtFeat = ComputeFeature(dt, date, feat, results, lastStepByDir_1, lastStepByTime_1, rate.Direction, inflow);
+                var itemAtFeat = ComputeFeature(dt, date, feat, results, lastStepByDir, lastStepByTime, rate.Direction, inflow);
                 // The feature's old entry is removed before the new one is consed on, so each id
                 // appears at most once in the results.
                 var filtResults = ListModule.Filter(
@@ -918,10 +918,10 @@ namespace Models.Inlet
             return new DirectionStep(rate.Direction, results);
         }
 
-        public static double VolumeChange<TDirection>(FSharpList<Feature> features, double date, TDirection step_0, StepList step_1)
+        public static double VolumeChange<TDirection>(FSharpList<Feature> features, double date, TDirection stepDirection, StepList step)
         {
             double net = 0d;
-            foreach (var item in step_1)
+            foreach (var item in step)
             {
                 int id = item.Item1;
                 // ListModule.Find throws if a result id has no matching feature.
