@@ -211,7 +211,7 @@ namespace InletComInterface
             // Flattens the model's per-feature step results, then groups by feature, whole day
             // (Math.Floor of the date) and direction. The flows of all steps of one day and
             // direction are summed; Volume is the level after the group's last step.
-            var ret = result.SelectMany(r => r.Item2.Select(d => new { id = r.Item1, Date = d.Item1, Delta = d.Item3.Delta, Direction = d.Item2 == ReservoirModel.Direction.Left ? Direction.Left : Direction.Right, QIn = d.Item3.QIn, QOut = d.Item3.QOut, Volume = d.Item3.CurrentVolume }))
+            return result.SelectMany(r => r.Item2.Select(d => new { id = r.Item1, Date = d.Item1, Delta = d.Item3.Delta, Direction = d.Item2 == ReservoirModel.Direction.Left ? Direction.Left : Direction.Right, QIn = d.Item3.QIn, QOut = d.Item3.QOut, Volume = d.Item3.CurrentVolume }))
                     .GroupBy(r => new
                         {
                             r.id,
@@ -239,8 +239,6 @@ namespace InletComInterface
                             QOut = gr.Select(d => d.QOut).ToArray(),
                             Volume = gr.Select(d => d.Volume).ToArray()
                         }).ToArray();
-
-            return ret;
         }        
     }
 }

@@ -88,7 +88,7 @@ namespace Models.Inlet
 
             public int CompareTo(Transport obj)
             {
-                return CompareTo((object)obj, LanguagePrimitives.GenericComparer);
+                return CompareTo(obj, LanguagePrimitives.GenericComparer);
             }
 
             public int CompareTo(object obj)
@@ -164,7 +164,7 @@ namespace Models.Inlet
 
             public int CompareTo(FeatureStepVal obj)
             {
-                return CompareTo((object)obj, LanguagePrimitives.GenericComparer);
+                return CompareTo(obj, LanguagePrimitives.GenericComparer);
             }
 
             public int CompareTo(object obj)
@@ -252,7 +252,7 @@ namespace Models.Inlet
 
             public int CompareTo(DateSpan obj)
             {
-                return CompareTo((object)obj, LanguagePrimitives.GenericComparer);
+                return CompareTo(obj, LanguagePrimitives.GenericComparer);
             }
 
             public int CompareTo(object obj)
@@ -374,7 +374,7 @@ namespace Models.Inlet
 
             public int CompareTo(VolumeDateRange obj)
             {
-                return CompareTo((object)obj, LanguagePrimitives.GenericComparer);
+                return CompareTo(obj, LanguagePrimitives.GenericComparer);
             }
 
             public int CompareTo(object obj)
@@ -386,7 +386,7 @@ namespace Models.Inlet
             {
                 var other = (VolumeDateRange)obj;
                 if (other == null) return 1;
-                int result = active.CompareTo((object)other.active, comp);
+                int result = active.CompareTo(other.active, comp);
                 if (result != 0) return result;
                 return CompareValues(volume, other.volume, comp);
             }
@@ -408,7 +408,7 @@ namespace Models.Inlet
             {
                 var other = obj as VolumeDateRange;
                 if (other == null) return false;
-                return active.Equals((object)other.active, comp) && volume == other.volume;
+                return active.Equals(other.active, comp) && volume == other.volume;
             }
 
             public bool Equals(VolumeDateRange obj)
@@ -442,7 +442,7 @@ namespace Models.Inlet
 
             public int CompareTo(CouplingCoefficient obj)
             {
-                return CompareTo((object)obj, LanguagePrimitives.GenericComparer);
+                return CompareTo(obj, LanguagePrimitives.GenericComparer);
             }
 
             public int CompareTo(object obj)
@@ -454,7 +454,7 @@ namespace Models.Inlet
             {
                 var other = (CouplingCoefficient)obj;
                 if (other == null) return 1;
-                int result = active.CompareTo((object)other.active, comp);
+                int result = active.CompareTo(other.active, comp);
                 if (result != 0) return result;
                 return CompareValues(coefficient, other.coefficient, comp);
             }
@@ -476,7 +476,7 @@ namespace Models.Inlet
             {
                 var other = obj as CouplingCoefficient;
                 if (other == null) return false;
-                return active.Equals((object)other.active, comp) && coefficient == other.coefficient;
+                return active.Equals(other.active, comp) && coefficient == other.coefficient;
             }
 
             public bool Equals(CouplingCoefficient obj)
@@ -526,7 +526,7 @@ namespace Models.Inlet
 
             public int CompareTo(Feature obj)
             {
-                return CompareTo((object)obj, LanguagePrimitives.GenericComparer);
+                return CompareTo(obj, LanguagePrimitives.GenericComparer);
             }
 
             public int CompareTo(object obj)
@@ -544,22 +544,22 @@ namespace Models.Inlet
                 if (result != 0) return result;
                 result = ((int)featureType).CompareTo((int)other.featureType);
                 if (result != 0) return result;
-                result = ((IStructuralComparable)activeDates).CompareTo(other.activeDates, comp);
+                result = activeDates.CompareTo(other.activeDates, comp);
                 if (result != 0) return result;
-                result = ((IStructuralComparable)decay).CompareTo(other.decay, comp);
+                result = decay.CompareTo(other.decay, comp);
                 if (result != 0) return result;
-                result = ((IStructuralComparable)nourishment).CompareTo(other.nourishment, comp);
+                result = nourishment.CompareTo(other.nourishment, comp);
                 if (result != 0) return result;
-                return ((IStructuralComparable)dredging).CompareTo(other.dredging, comp);
+                return dredging.CompareTo(other.dredging, comp);
             }
 
             public int GetHashCode(IEqualityComparer comp)
             {
                 int hash = 0;
-                hash = CombineHash(hash, ((IStructuralEquatable)dredging).GetHashCode(comp));
-                hash = CombineHash(hash, ((IStructuralEquatable)nourishment).GetHashCode(comp));
-                hash = CombineHash(hash, ((IStructuralEquatable)decay).GetHashCode(comp));
-                hash = CombineHash(hash, ((IStructuralEquatable)activeDates).GetHashCode(comp));
+                hash = CombineHash(hash, dredging.GetHashCode(comp));
+                hash = CombineHash(hash, nourishment.GetHashCode(comp));
+                hash = CombineHash(hash, decay.GetHashCode(comp));
+                hash = CombineHash(hash, activeDates.GetHashCode(comp));
                 hash = CombineHash(hash, (int)featureType);
                 hash = CombineHash(hash, HashValue(comp, initialVolume));
                 hash = CombineHash(hash, id);
@@ -578,10 +578,10 @@ namespace Models.Inlet
                 return id == other.id
                     && initialVolume == other.initialVolume
                     && featureType == other.featureType
-                    && ((IStructuralEquatable)activeDates).Equals(other.activeDates, comp)
-                    && ((IStructuralEquatable)decay).Equals(other.decay, comp)
-                    && ((IStructuralEquatable)nourishment).Equals(other.nourishment, comp)
-                    && ((IStructuralEquatable)dredging).Equals(other.dredging, comp);
+                    && activeDates.Equals(other.activeDates, comp)
+                    && decay.Equals(other.decay, comp)
+                    && nourishment.Equals(other.nourishment, comp)
+                    && dredging.Equals(other.dredging, comp);
             }
 
             public bool Equals(Feature obj)
@@ -627,7 +627,7 @@ namespace Models.Inlet
 
             public int CompareTo(Pathway obj)
             {
-                return CompareTo((object)obj, LanguagePrimitives.GenericComparer);
+                return CompareTo(obj, LanguagePrimitives.GenericComparer);
             }
 
             public int CompareTo(object obj)
@@ -641,11 +641,11 @@ namespace Models.Inlet
                 if (other == null) return 1;
                 int result = ((int)direction).CompareTo((int)other.direction);
                 if (result != 0) return result;
-                result = sourceFeature.CompareTo((object)other.sourceFeature, comp);
+                result = sourceFeature.CompareTo(other.sourceFeature, comp);
                 if (result != 0) return result;
-                result = destinationFeature.CompareTo((object)other.destinationFeature, comp);
+                result = destinationFeature.CompareTo(other.destinationFeature, comp);
                 if (result != 0) return result;
-                return coefficient.CompareTo((object)other.coefficient, comp);
+                return coefficient.CompareTo(other.coefficient, comp);
             }
 
             public int GetHashCode(IEqualityComparer comp)
@@ -668,9 +668,9 @@ namespace Models.Inlet
                 var other = obj as Pathway;
                 if (other == null) return false;
                 return direction == other.direction
-                    && sourceFeature.Equals((object)other.sourceFeature, comp)
-                    && destinationFeature.Equals((object)other.destinationFeature, comp)
-                    && coefficient.Equals((object)other.coefficient, comp);
+                    && sourceFeature.Equals(other.sourceFeature, comp)
+                    && destinationFeature.Equals(other.destinationFeature, comp)
+                    && coefficient.Equals(other.coefficient, comp);
             }
 
             public bool Equals(Pathway obj)
@@ -787,7 +787,7 @@ namespace Models.Inlet
             var activePaths = ListModule.Filter(
                 FSharpFunc<Pathway, bool>.FromConverter(path =>
                     IsActive(path.Coefficient.Active, date)
-                    && path.DestinationFeature.Equals((object)feature, LanguagePrimitives.GenericEqualityComparer)
+                    && path.DestinationFeature.Equals(feature, LanguagePrimitives.GenericEqualityComparer)
                     && path.Direction == rate.Direction),
                 pathways);
 
@@ -822,11 +822,11 @@ namespace Models.Inlet
                     // rate stands in and the average is just the rate.
                     double qIn = current != null ? current.Value.QIn : rate;
                     double averagedQIn = (qIn + rate) / 2d;
-                    var res = new Tuple<double, double>(averagedQIn, feature.InitialVolume);
                     var lastTime = LastFeatureResult(feature.Id, lastStepByTime);
                     // Volume carries over from the latest step in time whatever its direction. The
                     // initial volume is used only if that step lacks this feature.
-                    start = lastTime != null ? new Tuple<double, double>(averagedQIn, lastTime.Value.CurrentVolume) : res;
+                    start = lastTime != null ? new Tuple<double, double>(averagedQIn, lastTime.Value.CurrentVolume)
+                        : new Tuple<double, double>(averagedQIn, feature.InitialVolume);
                 }
             }
             else
@@ -991,14 +991,13 @@ namespace Models.Inlet
             {
                 double date = entry.Item1;
                 Transport rate = entry.Item2;
-                var priorSteps = collate;
 
                 // The starting point is the last solved step with the same direction. If there is
                 // none, an empty Left step is used, and ComputeFeatureStep treats it as having no
                 // history.
                 var stepsOption = ListModule.TryFind<DirectionStep>(
                     FSharpFunc<DirectionStep, bool>.FromConverter(step => rate.Direction == step.Item1),
-                    priorSteps);
+                    collate);
                 var steps = stepsOption != null ? stepsOption.Value : new DirectionStep(Direction.Left, StepList.Empty);
 
                 // An iterate counts as converged when the net volume change is within 0.5 of the
@@ -1007,7 +1006,7 @@ namespace Models.Inlet
 
                 // The newest entry in collate is the step just before this date, because steps are
                 // consed to the front.
-                var lastOption = Utilities.List.FirstOrNone<DirectionStep>(priorSteps);
+                var lastOption = Utilities.List.FirstOrNone<DirectionStep>(collate);
                 var lastStepsByTime = lastOption != null ? lastOption.Value : new DirectionStep(Direction.Left, StepList.Empty);
 
                 var timeStep = FSharpFunc<DirectionStep, DirectionStep>.FromConverter(current =>
@@ -1022,7 +1021,7 @@ namespace Models.Inlet
                 // first.
                 collate = FSharpList<DirectionStep>.Cons(
                     Utilities.Equation.Solve<DirectionStep, double>(timeStep, timeStepNetFlow, steps, converged, featureCount * 2, featureCount),
-                    priorSteps);
+                    collate);
             }
 
             // dates is reversed to match collate's newest-first order, so each head of remaining
